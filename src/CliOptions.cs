@@ -9,10 +9,9 @@ using System.Diagnostics;
 
 namespace EvraRio
 {
-    // AtLeastOneUsed only enforces that one of -l, -i, -e or -g is present; the exclusivity stated
-    // in the description rests on the DistinctGroups rules below, which bar -c, -r, -w, -x, -o and
-    // --ignore-audit-config from the conflicting commands.
-    [ArgumentGroupCertification("l,i,e,g", EArgumentGroupCondition.AtLeastOneUsed, Description = "Exactly one of -l, -i, -e or -g must be specified.")]
+    // ExactlyOneUsed makes -l, -i, -e and -g exclusive; the DistinctGroups rules below also bar
+    // -c, -r, -w, -x, -o and --ignore-audit-config from the conflicting commands.
+    [ArgumentGroupCertification("l,i,e,g", EArgumentGroupCondition.ExactlyOneUsed, Description = "Exactly one of -l, -i, -e or -g must be specified.")]
     [ArgumentRequiresOtherArgumentsCertification("e", "c", Description = "-e requires -c.")]
     [ArgumentRequiresOtherArgumentsCertification("i", "r", Description = "-i requires -r.")]
     [ArgumentRequiresOtherArgumentsCertification("g", "r", Description = "-g requires -r.")]
