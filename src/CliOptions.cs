@@ -330,8 +330,9 @@ Syntax/usage overview:
                     if (fromFileValue.Contains('*') || fromFileValue.Contains('?'))
                     {
                         // The directory part is searched without recursion. For c:\tmp2\app*.xml,
-                        // path is c:\tmp2 and searchPattern is app*.xml.
-                        string path = Path.GetDirectoryName(fromFileValue);
+                        // path is c:\tmp2 and searchPattern is app*.xml; a bare app*.xml searches the
+                        // current folder.
+                        string path = Path.GetDirectoryName(Path.GetFullPath(fromFileValue));
                         string searchPattern = Path.GetFileName(fromFileValue);
                         // Zero matches is treated as an error, so every -r pattern must contribute
                         // at least one file.

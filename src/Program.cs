@@ -402,7 +402,7 @@ namespace EvraRio
 
 				string normalizedCustomizationSetName = GetNameDeclaredInPackageContent(customizationSetName, packageFile.FullName);
 
-				logger.Info("    Sending customization set \"" + normalizedCustomizationSetName + "\"" + (packageIsArchive ? " (package \"" + packageName + "\") " : "") + "to server...");
+				logger.Info("    Sending customization set \"" + normalizedCustomizationSetName + "\"" + (packageIsArchive ? " (package \"" + packageName + "\") " : " ") + "to server...");
 
 				Guid customizationSetId = brivemexApiWrapper.PostCustomizationSet(packageFile.Name, customizationSetName, packageContent, cliOptions.IgnoreAuditConfig);
 
@@ -462,7 +462,7 @@ namespace EvraRio
 				// With no -x file, the name comes from the set content with invalid filename
 				// characters replaced by '_'. With -x, every selected set is written to the same
 				// file, and a second set makes the existence check below fail unless -o is set.
-				string outputFileFullName = (cliOptions.ToFile == null) ? (cliOptions.ToDir.FullName + @"\" + GetValidFileNameFrom(customizationSetContent)) : (cliOptions.ToFile.FullName);
+				string outputFileFullName = (cliOptions.ToFile == null) ? Path.Combine(cliOptions.ToDir.FullName, GetValidFileNameFrom(customizationSetContent)) : (cliOptions.ToFile.FullName);
 
 				// Yeah, "System.Security.SecurityException" may be thrown here!
 				FileInfo outputFile = new FileInfo(outputFileFullName);
@@ -483,9 +483,9 @@ namespace EvraRio
 
 				// WRITE FILE
 				logger.Info("    Writing package file...");
-				// The bytes are decoded and re-encoded as UTF-8. This File.WriteAllText overload
-				// adds a byte-order mark.
-				File.WriteAllText(outputFile.FullName, Encoding.UTF8.GetString(customizationSetByteContent), Encoding.UTF8);
+				// The bytes are decoded and re-encoded as UTF-8, with no byte-order mark, so that the
+				// file can be imported again.
+				File.WriteAllText(outputFile.FullName, Encoding.UTF8.GetString(customizationSetByteContent), new UTF8Encoding(false));
 			}
 
 			logger.Info("}");
@@ -520,7 +520,7 @@ namespace EvraRio
 
 				string normalizedDataConfigurationSetName = GetNameDeclaredInDataConfigurationPackageContent(dataConfigurationSetPackageContent, packageFile.FullName);
 
-				logger.Info("    Sending data configuration set \"" + normalizedDataConfigurationSetName + "\"" + (packageIsArchive ? " (package \"" + packageFile.Name + "\"->\"" + packageName + "\") " : "") + "to server...");
+				logger.Info("    Sending data configuration set \"" + normalizedDataConfigurationSetName + "\"" + (packageIsArchive ? " (package \"" + packageFile.Name + "\"->\"" + packageName + "\") " : " ") + "to server...");
 
 				Guid dataConfigurationSetId = brivemexApiWrapper.PostDataConfigurationSet(packageFile.Name, dataConfigurationSetPackageContent, packageContent);
 
@@ -858,14 +858,14 @@ namespace EvraRio
 		}
 
 		/// <summary>
-		/// Splits the selector into a directory and a wildcard pattern. A bare pattern with no
-		/// directory gives an empty inputDir, which Directory.GetFiles rejects.
+		/// Splits the selector into a directory and a wildcard pattern. A bare name or pattern with
+		/// no directory means the current folder.
 		/// </summary>
 		internal static List<FileInfo> GetPackageFilesFromFileSelector(string fromFileSelector)
 		{
 			List<FileInfo> output = new List<FileInfo>();
 
-			string inputDir = System.IO.Path.GetDirectoryName(fromFileSelector);
+			string inputDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fromFileSelector));
 			string inputFilePattern = System.IO.Path.GetFileName(fromFileSelector);
 
 			foreach (string inputFileName in System.IO.Directory.GetFiles(inputDir, inputFilePattern))
@@ -933,7 +933,7 @@ namespace EvraRio
 		{
 			List<FileInfo> output = new List<FileInfo>();
 
-			string inputDir = System.IO.Path.GetDirectoryName(fromFileSelector);
+			string inputDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fromFileSelector));
 			string inputFilePattern = System.IO.Path.GetFileName(fromFileSelector);
 
 			foreach (string inputFileName in System.IO.Directory.GetFiles(inputDir, inputFilePattern))

@@ -50,3 +50,55 @@ static class Cli
         return dir.FullName;
     }
 }
+
+/// <summary>A stand-in from stubs/, started on a free port; what it writes to stderr is kept.</summary>
+sealed class StandIn : IDisposable
+{
+    readonly Process process;
+    readonly System.Text.StringBuilder log = new();
+
+    public StandIn(string script, params string[] args)
+    {
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { Path.Combine(Cli.Root, "stubs", script), "--port", "0" }.Concat(args))
+        {
+            start.ArgumentList.Add(arg);
+        }
+        process = Process.Start(start);
+        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.BeginErrorReadLine();
+        Port = int.Parse(process.StandardOutput.ReadLine().Split(' ').Last());
+    }
+
+    public int Port { get; }
+
+    public string Log { get { lock (log) return log.ToString(); } }
+
+    public void Dispose()
+    {
+        process.Kill(true);
+        process.Dispose();
+    }
+}
+
+static class Files
+{
+    public static string NewFolder() => Directory.CreateTempSubdirectory("fentara-").FullName;
+
+    public static string Package(string dir, string file, string name, string type = "Basic")
+    {
+        string xml = $"<CustomizationSet name=\"{name}\" type=\"{type}\"><Entity name=\"E\" /></CustomizationSet>";
+        File.WriteAllText(Path.Combine(dir, file), xml);
+        return xml;
+    }
+
+    public static void Zip(string path, params string[] entriesAndContents)
+    {
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        for (int i = 0; i < entriesAndContents.Length; i += 2)
+        {
+            using var writer = new StreamWriter(zip.CreateEntry(entriesAndContents[i]).Open());
+            writer.Write(entriesAndContents[i + 1]);
+        }
+    }
+}
