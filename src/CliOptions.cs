@@ -462,7 +462,7 @@ Syntax/usage overview:
             List<FileInfo> sqlcmdInstances = new List<FileInfo>();
             // where.exe prints one path per line in PATH order; blank lines, including the
             // trailing one, are skipped.
-            foreach (string item in stdout.Split(new string[] { "\r\n" }, StringSplitOptions.None))
+            foreach (string item in stdout.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None))
             {
                 if (string.IsNullOrWhiteSpace(item.Trim()))
                 {

@@ -409,7 +409,7 @@ namespace EvraRio
 				logger.Info($"    Customization set was imported with id: { customizationSetId }");
 
 				// SQL
-				List<FileInfo> sqlScripts = (packageSqlDir != null) ? packageSqlDir.GetFiles("*.sql").ToList() : null;
+				List<FileInfo> sqlScripts = (packageSqlDir != null) ? packageSqlDir.GetFiles("*.sql").OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList() : null;
 
 				if (sqlScripts != null)
 				{
