@@ -37,6 +37,10 @@ namespace CommandLineParser.Arguments
 
         /// <summary>Turns one command-line value into the property's type; throws when it can't.</summary>
         internal abstract object Convert(string value);
+
+        protected static FileSystemInfo Existing(FileSystemInfo path, bool mustExist) =>
+            !mustExist || path.Exists ? path
+                : throw new IOException($"{(path is FileInfo ? "File" : "Directory")} '{path.FullName}' does not exist.");
     }
 
     public class SwitchArgument : Argument
@@ -89,15 +93,7 @@ namespace CommandLineParser.Arguments
 
         public bool FileMustExist { get; set; }
 
-        internal override object Convert(string value)
-        {
-            FileInfo file = new FileInfo(value);
-            if (FileMustExist && !file.Exists)
-            {
-                throw new FileNotFoundException($"File '{file.FullName}' does not exist.");
-            }
-            return file;
-        }
+        internal override object Convert(string value) => Existing(new FileInfo(value), FileMustExist);
     }
 
     public class DirectoryArgument : Argument
@@ -108,14 +104,6 @@ namespace CommandLineParser.Arguments
 
         public bool DirectoryMustExist { get; set; }
 
-        internal override object Convert(string value)
-        {
-            DirectoryInfo directory = new DirectoryInfo(value);
-            if (DirectoryMustExist && !directory.Exists)
-            {
-                throw new DirectoryNotFoundException($"Directory '{directory.FullName}' does not exist.");
-            }
-            return directory;
-        }
+        internal override object Convert(string value) => Existing(new DirectoryInfo(value), DirectoryMustExist);
     }
 }

@@ -9,6 +9,7 @@ public class CommandLineTests
     [Theory]
     [InlineData("")]
     [InlineData("-?")]
+    [InlineData("-df 2 -?")] // No debug-support assembly here: the arguments stay as given.
     public void UsageShowsHeaderAndEachOption(string args)
     {
         var (code, output) = Cli.Run(args.Split(' ', StringSplitOptions.RemoveEmptyEntries));
@@ -24,7 +25,7 @@ public class CommandLineTests
     [InlineData("-l", "-s, --server is mandatory")]
     [InlineData("-e " + Login, "-e requires -c.")]
     [InlineData("-i " + Login + " -r pkg.xml -c X", "-c can't be specified with -i or -g.")]
-    [InlineData("-l " + Login + " -t soon", "Invalid value 'soon' for argument -t")]
+    [InlineData("-l " + Login + " -T soon", "Invalid value 'soon' for argument -t")]
     [InlineData("-e " + Login + " -c X -w /no/such/folder", "Directory '/no/such/folder' does not exist.")]
     [InlineData("-l " + Login + " --colour red", "Unknown argument '--colour'.")]
     [InlineData("-i -g " + Login + " -r pkg.xml", "Exactly one of -l, -i, -e or -g must be specified.")]
@@ -41,7 +42,7 @@ public class CommandLineTests
     [Fact]
     public void DebugFlag4ShowsParsedArguments()
     {
-        var (_, output) = Cli.Run(("-df 4 -l " + Login + " -t 7").Split(' '));
+        var (_, output) = Cli.Run(("-df 4 -l " + Login + " --timeout 7").Split(' '));
 
         Assert.Contains("DEBUG: ShowParsedArguments {", output);
         Assert.Contains("-s, --server: http://127.0.0.1:1/Designer", output);
