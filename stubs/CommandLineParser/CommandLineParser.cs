@@ -95,7 +95,7 @@ namespace CommandLineParser
 
         public void ShowParsedArguments(bool showOmittedArguments)
         {
-            foreach ((PropertyInfo property, Argument argument) in arguments)
+            foreach (Argument argument in arguments.Select(a => a.Argument))
             {
                 if (parsedValues.TryGetValue(argument, out object value))
                 {
@@ -194,7 +194,7 @@ namespace CommandLineParser
         private void ShowUsage()
         {
             Console.WriteLine(ShowUsageHeader);
-            foreach ((PropertyInfo property, Argument argument) in arguments)
+            foreach (Argument argument in arguments.Select(a => a.Argument))
             {
                 Console.WriteLine(argument.Forms);
                 Console.WriteLine(argument.FullDescription);
