@@ -22,7 +22,7 @@ import uuid
 # Packet types.
 SQL_BATCH, RPC, REPLY, ATTENTION, LOGIN7, PRELOGIN = 0x01, 0x03, 0x04, 0x06, 0x10, 0x12
 # Tokens.
-COLMETADATA, ROW, ERROR, INFO, LOGINACK, ENVCHANGE, RETURNSTATUS = 0x81, 0xD1, 0xAA, 0xAB, 0xAD, 0xE3, 0x79
+COLMETADATA, ROW, ERROR, LOGINACK, ENVCHANGE, RETURNSTATUS = 0x81, 0xD1, 0xAA, 0xAD, 0xE3, 0x79
 DONE, DONEPROC, DONEINPROC = 0xFD, 0xFE, 0xFF
 DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
 GUIDTYPE, NVARCHARTYPE = 0x24, 0xE7
@@ -83,15 +83,14 @@ def done(token, status, count=0):
     return struct.pack('<BHHQ', token, status, 0, count)
 
 
-def message(token, number, level, text, line=1, state=1):
-    """An ERROR or INFO token."""
-    body = struct.pack('<iBB', number, state, level) + us_varchar(text) + b_varchar(socket.gethostname()) \
+def error(number, level, text, line=1):
+    body = struct.pack('<iBB', number, 1, level) + us_varchar(text) + b_varchar(socket.gethostname()) \
         + b_varchar('') + struct.pack('<i', line)
-    return with_length(token, body)
+    return with_length(ERROR, body)
 
 
 def failed(number, level, text, line=1):
-    return message(ERROR, number, level, text, line) + done(DONE, DONE_ERROR)
+    return error(number, level, text, line) + done(DONE, DONE_ERROR)
 
 
 def statements(sql):
@@ -188,7 +187,7 @@ class Session(socketserver.BaseRequestHandler):
         chars = struct.unpack_from('<H', data)[0]
         name = f'#{struct.unpack_from("<H", data, 2)[0]}' if chars == 0xFFFF else data[2:2 + 2 * chars].decode('utf-16-le')
         if name.replace('[', '').replace(']', '').lower() != DATABASE_INFORMATION:
-            return message(ERROR, 2812, 16, f"Could not find stored procedure '{name}'.") + done(DONEPROC, DONE_ERROR)
+            return error(2812, 16, f"Could not find stored procedure '{name}'.") + done(DONEPROC, DONE_ERROR)
         unique_id = uuid.UUID(self.server_args.databases[self.database])
         return (bytes([COLMETADATA]) + struct.pack('<HIHBB', 1, 0, 0x0001, GUIDTYPE, 16) + b_varchar('UniqueId')
                 + bytes([ROW, 16]) + unique_id.bytes_le

@@ -11,6 +11,10 @@ static class Cli
     public static readonly string ProgramDir = Path.Combine(Root, "src", "bin",
         new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name, "net10.0");
 
+    /// <summary>The mode and the login to the VelbeVan server stand-in's account.</summary>
+    public static string[] Login(int port, string mode) =>
+        new[] { mode, "-s", $"http://127.0.0.1:{port}/Designer", "-u", "admin", "-p", "secret" };
+
     public static (int Code, string Output) Run(params string[] args) => RunIn(null, null, null, args);
 
     public static (int Code, string Output) RunIn(string workDir, string input, string path, params string[] args)

@@ -9,7 +9,7 @@ public class ServerJobTests : IDisposable
     readonly string dir = Files.NewFolder();
 
     (int Code, string Output) Run(string mode, params string[] rest) =>
-        Cli.RunIn(dir, null, null, new[] { mode, "-s", $"http://127.0.0.1:{server.Port}/Designer", "-u", "admin", "-p", "secret" }.Concat(rest).ToArray());
+        Cli.RunIn(dir, null, null, Cli.Login(server.Port, mode).Concat(rest).ToArray());
 
     public void Dispose()
     {

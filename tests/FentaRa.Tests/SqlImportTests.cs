@@ -43,8 +43,6 @@ public class SqlImportTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    string[] Login(string mode) => new[] { mode, "-s", $"http://127.0.0.1:{server.Port}/Designer", "-u", "admin", "-p", "secret" };
-
     (int Code, string Output) Import(string package, string change = "", bool sqlcmdOption = true, string path = null)
     {
         var db = new Dictionary<string, string> { ["-z"] = $"127.0.0.1,{sqlServer.Port}", ["-v"] = "sa", ["-k"] = Password, ["-d"] = "VelbeVanDB" };
@@ -60,7 +58,7 @@ public class SqlImportTests : IDisposable
         {
             db[change.Split(' ')[0]] = change.Split(' ')[1];
         }
-        var args = Login("-i").Concat(new[] { "-r", Path.Combine(packages, package + ".xml") }).Concat(db.SelectMany(o => new[] { o.Key, o.Value }));
+        var args = Cli.Login(server.Port, "-i").Concat(new[] { "-r", Path.Combine(packages, package + ".xml") }).Concat(db.SelectMany(o => new[] { o.Key, o.Value }));
         return Cli.RunIn(dir, null, path, args.ToArray());
     }
 
@@ -110,6 +108,6 @@ public class SqlImportTests : IDisposable
 
         Assert.Equal(80, code);
         Assert.Contains(why, output);
-        Assert.Contains($"Listing {setsPosted} customization sets", Cli.Run(Login("-l")).Output);
+        Assert.Contains($"Listing {setsPosted} customization sets", Cli.Run(Cli.Login(server.Port, "-l")).Output);
     }
 }
