@@ -10,12 +10,12 @@ using System.Diagnostics;
 namespace EvraRio
 {
     // ExactlyOneUsed makes -l, -i, -e and -g exclusive; the DistinctGroups rules below also bar
-    // -c, -r, -w, -x, -o and --ignore-audit-config from the conflicting commands.
+    // -z, -c, -r, -w, -x, -o and --ignore-audit-config from the conflicting commands.
     [ArgumentGroupCertification("l,i,e,g", EArgumentGroupCondition.ExactlyOneUsed, Description = "Exactly one of -l, -i, -e or -g must be specified.")]
     [ArgumentRequiresOtherArgumentsCertification("e", "c", Description = "-e requires -c.")]
     [ArgumentRequiresOtherArgumentsCertification("i", "r", Description = "-i requires -r.")]
     [ArgumentRequiresOtherArgumentsCertification("g", "r", Description = "-g requires -r.")]
-    [ArgumentRequiresOtherArgumentsCertification("z", "i,g", Description = "-z requires -i or -g.")]
+    [DistinctGroupsCertification("z", "l,e", Description = "-z requires -i or -g.")]
     [ArgumentRequiresOtherArgumentsCertification("z", "d", Description = "-z requires -d.")]
     [ArgumentRequiresOtherArgumentsCertification("k", "z", Description = "-k requires -z.")]
     [ArgumentRequiresOtherArgumentsCertification("k", "v", Description = "-k requires -v.")]

@@ -39,7 +39,7 @@ namespace CommandLineParser.Validation
             condition == EArgumentGroupCondition.ExactlyOneUsed && arguments.Count(isUsed) == 1;
     }
 
-    /// <summary>Met when the first arguments are unused, or any one of the second list is used.</summary>
+    /// <summary>Met when the first arguments are unused, or every one of the second list is used.</summary>
     public class ArgumentRequiresOtherArgumentsCertification : ArgumentCertification
     {
         private readonly string[] arguments;
@@ -51,7 +51,7 @@ namespace CommandLineParser.Validation
             this.required = Names(required);
         }
 
-        internal override bool IsMetBy(Func<string, bool> isUsed) => !arguments.Any(isUsed) || required.Any(isUsed);
+        internal override bool IsMetBy(Func<string, bool> isUsed) => !arguments.Any(isUsed) || required.All(isUsed);
     }
 
     /// <summary>Broken when an argument of each list is used.</summary>

@@ -29,6 +29,7 @@ public class CommandLineTests
     [InlineData("-e " + Login + " -c X -w /no/such/folder", "Directory '/no/such/folder' does not exist.")]
     [InlineData("-l " + Login + " --colour red", "Unknown argument '--colour'.")]
     [InlineData("-i -g " + Login + " -r pkg.xml", "Exactly one of -l, -i, -e or -g must be specified.")]
+    [InlineData("-l " + Login + " -z db -d VelbeVanDB", "-z requires -i or -g.")]
     [InlineData("-l " + Login + " extra", "Unknown argument 'extra'.")]
     public void BadCommandLineSaysWhyAndFails(string args, string why)
     {
