@@ -152,8 +152,12 @@ namespace EvraRio
                 try
                 {
                     // Stdout and stderr events arrive on different threads and share this writer,
-                    // so lines from the two streams interleave in arrival order.
-                    standardStreamsCollectorStream.WriteLine(data);
+                    // so each line is written under a lock; whole lines from the two streams
+                    // interleave in arrival order.
+                    lock (standardStreamsCollectorLock)
+                    {
+                        standardStreamsCollectorStream.WriteLine(data);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -205,6 +209,7 @@ namespace EvraRio
         bool logStandardStreams;
         bool collectStandardStreamsInMemory;
         StringWriter standardStreamsCollectorStream;
+        readonly object standardStreamsCollectorLock = new object();
         static ILog logger = LogManager.GetLogger("Main." + typeof(WinProcessExecutionHelper));
     }
 }
