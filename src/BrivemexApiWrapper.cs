@@ -406,11 +406,11 @@ namespace EvraRio
                         // the id and warnings. That outcome is treated as accepted and not thrown.
                         if (srvErrMessage.StartsWith(strOkErrPrefix))
                         {
-                            // Set before the inner parse, so even if that parse fails, the status
-                            // error is swallowed and the id comes from the raw body.
-                            isError = true;
+                            // Set only once the inner parse succeeds; if it fails, the status
+                            // error is thrown.
                             var innerBody = srvErrMessage.Substring(strOkErrPrefix.Length);
                             var innerRespBodyDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(innerBody);
+                            isError = true;
                             if (innerRespBodyDict.ContainsKey(keyId))
                                 customizationSetIdStr = innerRespBodyDict[keyId];
                             var srvErrWarning = "unknown";

@@ -666,7 +666,7 @@ namespace EvraRio
 			string xmlSuffix = ".xml";
 			string zipSuffix = ".zip";
 
-			FileStream inputFileStream = inputFile.OpenRead();
+			using FileStream inputFileStream = inputFile.OpenRead();
 
 			// The int cast limits package files to 2 GB.
 			byte[] packageContent = new byte[inputFileStream.Length];
@@ -952,7 +952,7 @@ namespace EvraRio
 			string xmlSuffix = ".xml";
 			string zipSuffix = ".zip";
 
-			FileStream inputFileStream = inputFile.OpenRead();
+			using FileStream inputFileStream = inputFile.OpenRead();
 
 			byte[] packageContent = new byte[inputFileStream.Length];
 			inputFileStream.Read(packageContent, 0, (int)inputFileStream.Length);
