@@ -43,7 +43,7 @@ namespace EvraRio
                 "?request.ApiInfo.UserName={0}&request.ApiInfo.Token={1}&request.Request={2}";
         const string queryUrlPart =
             "api/OpenApi/Query";
-        const string isInvalidTokenUrlPart =
+        const string isValidTokenUrlPart =
             "api/authorize/IsValidToken" +
                 "?token={0}";
         const string getTokenUrlPart =
@@ -338,9 +338,9 @@ namespace EvraRio
         {
             var url =
                 string.Format(
-                    isInvalidTokenUrlPart,
+                    isValidTokenUrlPart,
                     WebUtility.UrlEncode(AccessToken.AccessToken.Value.ToString("D")));
-            logger.Debug($"BRIVEMEX API request: {isInvalidTokenUrlPart}");
+            logger.Debug($"BRIVEMEX API request: {isValidTokenUrlPart}");
             var response = GetResponseWithTimeoutCheck(
                 Client.GetAsync(url),
                 Client.Timeout);
