@@ -367,13 +367,13 @@ Syntax/usage overview:
         /// </summary>
         public static void CheckBrivemexServerDbIdEqDbServerDbId(CliOptions cliOptions)
         {
-            Guid brivemexServerDbId1;
+            Guid brivemexServerDbId;
             {
                 BrivemexApiWrapper brivemexApiWrapper = new BrivemexApiWrapper(cliOptions.Server, cliOptions.User, cliOptions.Password, cliOptions.TimeOut);
-                brivemexServerDbId1 = brivemexApiWrapper.GetDbId();
+                brivemexServerDbId = brivemexApiWrapper.GetDbId();
             }
 
-            Guid brivemexServerDbId2;
+            Guid dbServerDbId;
             {
                 SqlConnectionStringBuilder sqlConnectionStringBuilder = new SqlConnectionStringBuilder
                 {
@@ -411,13 +411,13 @@ Syntax/usage overview:
                         // throws instead of returning a default id.
                         SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                         sqlDataReader.Read();
-                        brivemexServerDbId2 = sqlDataReader.GetGuid(sqlDataReader.GetOrdinal("UniqueId"));
+                        dbServerDbId = sqlDataReader.GetGuid(sqlDataReader.GetOrdinal("UniqueId"));
                     }
                 }
             }
 
             // The message names -d and -s because either of them may point at the wrong database.
-            if (brivemexServerDbId1 != brivemexServerDbId2)
+            if (brivemexServerDbId != dbServerDbId)
             {
                 throw new Exception(string.Format(CliOptionsCustomProcessor.ErrMsgBrivemexServerDbIdNotEqDbServerDbId, cliOptions.Database, cliOptions.Server));
             }
