@@ -30,7 +30,7 @@ namespace EvraRio
 		public const string DataCfgArchiveHasNoXmlFile = @"Deployment archive {0} contains no xml file.";
 		public const string DataCfgArchiveHasMultipleXmlFiles = @"Deployment archive {0} contains multiple xml files.";
 
-		public const string SeventySixDashes = "---------------------------------------------------------------------------";
+		public const string SeventyFiveDashes = "---------------------------------------------------------------------------";
 
 		static DebugOptions debugOptions = DebugOptions.None;
 		static Type specialDebugSupporterType = null;
@@ -586,12 +586,12 @@ namespace EvraRio
 
 			try
 			{
-				FileInfo ssspDllFile = new FileInfo($@"{HomeDir.FullName}\..\..\..\EvraRio.SpecialDebugSupport\bin\Debug\EvraRio.SpecialDebugSupport.dll");
+				FileInfo specialDebugSupportDllFile = new FileInfo($@"{HomeDir.FullName}\..\..\..\EvraRio.SpecialDebugSupport\bin\Debug\EvraRio.SpecialDebugSupport.dll");
 
-				if (ssspDllFile.Exists)
+				if (specialDebugSupportDllFile.Exists)
 				{
-					System.Reflection.Assembly ssspAsm = System.Reflection.Assembly.LoadFile(ssspDllFile.FullName);
-					specialDebugSupporterType = ssspAsm.GetType("EvraRio.SpecialDebugSupport.SpecialDebugSupporter");
+					System.Reflection.Assembly specialDebugSupportAssembly = System.Reflection.Assembly.LoadFile(specialDebugSupportDllFile.FullName);
+					specialDebugSupporterType = specialDebugSupportAssembly.GetType("EvraRio.SpecialDebugSupport.SpecialDebugSupporter");
 
 					if (specialDebugSupporterType != null)
 					// Instantiate.
@@ -813,10 +813,10 @@ namespace EvraRio
 		/// ? become anchored regexes, with literal runs escaped, * turned into .* and ? turned into
 		/// one character. Example: "Ab*c?" becomes ^Ab.*c.$.
 		/// </summary>
-		internal static void GetActualCustomizationSetSelectors(out List<string> aactualLiteralCsSelectors, out List<Regex> aactualRegexCsSelectors)
+		internal static void GetActualCustomizationSetSelectors(out List<string> actualLiteralCsSelectors, out List<Regex> actualRegexCsSelectors)
 		{
-			aactualLiteralCsSelectors = new List<string>();
-			aactualRegexCsSelectors = new List<Regex>();
+			actualLiteralCsSelectors = new List<string>();
+			actualRegexCsSelectors = new List<Regex>();
 
 			foreach (string declaredCsSelector in cliOptions.CustomizationSetName)
 			{
@@ -847,11 +847,11 @@ namespace EvraRio
 						}
 					}
 					// The ^ and $ anchors make the pattern match the whole name, not a substring.
-					aactualRegexCsSelectors.Add(new Regex("^" + string.Concat(regexSplits) + "$", RegexOptions.Compiled));
+					actualRegexCsSelectors.Add(new Regex("^" + string.Concat(regexSplits) + "$", RegexOptions.Compiled));
 				}
 				else
 				{
-					aactualLiteralCsSelectors.Add(declaredCsSelector);
+					actualLiteralCsSelectors.Add(declaredCsSelector);
 				}
 			}
 
@@ -1072,12 +1072,12 @@ namespace EvraRio
 		/// through QuoteSqlCmdArg, so spaces or quotes in paths and passwords stay inside one
 		/// argument.
 		/// </summary>
-		private static string GetSqlCmdArgs(FileInfo Script)
+		private static string GetSqlCmdArgs(FileInfo script)
 		{
 			return " -S " + QuoteSqlCmdArg(cliOptions.DbServer) + (String.IsNullOrEmpty(cliOptions.DbUser)
 					   ? " -E"
 					   : " -U " + QuoteSqlCmdArg(cliOptions.DbUser) + " -P " + QuoteSqlCmdArg(cliOptions.DbPassword)) + " -d " +
-				   QuoteSqlCmdArg(cliOptions.Database) + " -I -i " + QuoteSqlCmdArg(Script.FullName) + " -b -x";
+				   QuoteSqlCmdArg(cliOptions.Database) + " -I -i " + QuoteSqlCmdArg(script.FullName) + " -b -x";
 		}
 
 		/// <summary>
