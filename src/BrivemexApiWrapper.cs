@@ -269,8 +269,7 @@ namespace EvraRio
             logger.Debug("BRIVEMEX API response . Raw: " + responseBody);
             // ProcessResponse may return an id even on an error status, when the server reports
             // acceptable errors.
-            var customizationSetId = ProcessResponse(response, responseBody);
-            return customizationSetId;
+            return ProcessResponse(response, responseBody);
         }
 
         public Guid PostDataConfigurationSet(string fileName, string packageContent, byte[] fileContent)
@@ -280,9 +279,6 @@ namespace EvraRio
             // The XML is only parsed here, so malformed package content fails before anything is
             // uploaded.
             packageContentDoc.LoadXml(packageContent);
-            var url =
-                string.Format(
-                    postDataConfigurationSetAsFileUrlPart);
             var postRequestDto = new PostDataConfigurationSetAsFileRequestDto
             {
                 ApiInfo = new ApiInfoDto
@@ -301,12 +297,11 @@ namespace EvraRio
                     Encoding.UTF8, "application/json");
             logger.Debug($"BRIVEMEX API request: {postDataConfigurationSetAsFileUrlPart}");
             var response = GetResponseWithTimeoutCheck(
-                Client.PostAsync(url, postRequestContent),
+                Client.PostAsync(postDataConfigurationSetAsFileUrlPart, postRequestContent),
                 Client.Timeout);
             var responseBody = response.Content.ReadAsStringAsync().Result;
             logger.Debug("BRIVEMEX API response . Raw: " + responseBody);
-            var customizationSetId = ProcessResponse(response, responseBody);
-            return customizationSetId;
+            return ProcessResponse(response, responseBody);
         }
 
         void GetNewAccessToken()

@@ -41,14 +41,12 @@ namespace EvraRio
         public int Start(bool logStandardStreams)
         {
             string collectedStandardStreams;
-            var result = Start(logStandardStreams, false, out collectedStandardStreams);
-            return result;
+            return Start(logStandardStreams, false, out collectedStandardStreams);
         }
 
         public int Start(bool logStandardStreams, out string collectedStandardStreams)
         {
-            var result = Start(logStandardStreams, true, out collectedStandardStreams);
-            return result;
+            return Start(logStandardStreams, true, out collectedStandardStreams);
         }
 
         /// <summary>
