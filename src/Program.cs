@@ -185,7 +185,7 @@ namespace EvraRio
 			else
 			{
 				args = (string[])invokeResultGetDebugArgs;
-			};
+			}
 		}
 
 		private static void InitializeCliOptions(String[] args, out bool showUsageWasTriggered)
@@ -621,7 +621,7 @@ namespace EvraRio
 		private static bool InvokeSpecialDebugSupporterMethod(string methodName)
 		{
 			object ignored;
-			return InvokeSpecialDebugSupporterMethod(methodName, (object[])null, out ignored);
+			return InvokeSpecialDebugSupporterMethod(methodName, null, out ignored);
 		}
 		private static bool InvokeSpecialDebugSupporterMethod(string methodName, object[] methodArgs)
 		{
@@ -630,7 +630,7 @@ namespace EvraRio
 		}
 		private static bool InvokeSpecialDebugSupporterMethod(string methodName, out object invokeResult)
 		{
-			return InvokeSpecialDebugSupporterMethod(methodName, (object[])null, out invokeResult);
+			return InvokeSpecialDebugSupporterMethod(methodName, null, out invokeResult);
 		}
 		/// <summary>
 		/// Does nothing and returns false when the debug supporter isn't loaded. Otherwise the
@@ -890,12 +890,10 @@ namespace EvraRio
 				.FirstOrDefault()
 				;
 
-			DirectoryInfo packageSqlDir = packageDir?.GetDirectories()
+			return packageDir?.GetDirectories()
 				.Where(d => d.Name.Equals("SQL", StringComparison.InvariantCultureIgnoreCase))
 				.FirstOrDefault()
 				;
-
-			return packageSqlDir;
 		}
 
 		/// <summary>
@@ -1037,11 +1035,10 @@ namespace EvraRio
 			try
 			{
 				XDocument inputDoc = XDocument.Parse(dcPackageContent);
-				string packageName = inputDoc.Elements()
+				return inputDoc.Elements()
 					.First(e => e.Name.LocalName.Equals("DataConfigDeploymentPackageClass")).Elements()
 					.First(e => e.Name.LocalName.Equals("Name")).Value
 					;
-				return packageName;
 			}
 			catch (Exception ex)
 			{
