@@ -452,12 +452,12 @@ Syntax/usage overview:
             WinProcessExecutionHelper whereSqlCmdWinProcHelper = new WinProcessExecutionHelper(
                 new FileInfo(Path.Combine(Environment.SystemDirectory, "where.exe")), "SQLCMD.EXE");
             string stdout;
-            int nonSuccessExitCode = whereSqlCmdWinProcHelper.Start(true, out stdout);
+            int exitCode = whereSqlCmdWinProcHelper.Start(true, out stdout);
             // where.exe exits non-zero when nothing matches, so this covers the no-SQLCMD case
             // too.
-            if (nonSuccessExitCode != 0)
+            if (exitCode != 0)
             {
-                throw new Exception(string.Format(ErrMsgNonSuccessExitCodeFromChildWinProcess, nonSuccessExitCode));
+                throw new Exception(string.Format(ErrMsgNonSuccessExitCodeFromChildWinProcess, exitCode));
             }
             List<FileInfo> sqlcmdInstances = new List<FileInfo>();
             // where.exe prints one path per line in PATH order; blank lines, including the
